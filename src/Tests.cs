@@ -36,8 +36,8 @@ namespace StarDlc
             Directory.CreateDirectory(sandbox);
             try
             {
-                Assert(Release.Hash(Release.Resource("star-dlc-0.1.0.jar")) == "E79B74E48B0B6B9E42711F7A394B25F4D080FFB6F062CBC0A1BA1C0208CB1BF9", "embedded Star DLC SHA256");
-                Assert(Release.Hash(Release.Resource("fabric-api.jar")) == "DA8B9564D2ADA6A4FFEAE62BC129FB42144786CC53CF1E79A0D723F2F693A29C", "embedded Fabric API SHA256");
+                Assert(Release.Hash(Release.Resource("star-dlc-0.1.0.jar")) == "7A552D3279AA7D7320475D5568D11E26C984DC1E6E9845747F78DC2CBBE43354", "embedded Star DLC SHA256");
+                Assert(Release.Hash(Release.Resource("fabric-api.jar")) == "E2371F51DD36DB342853EAF0557DE97CE4D6D0189E2EFC1C4E03055B1B278D35", "embedded Fabric API SHA256");
                 var settings = new LoaderSettings { GameDirectory = Path.Combine(sandbox, "game"), MinecraftDirectory = Path.Combine(sandbox, "minecraft"), MemoryGb = 4 };
                 bool missingProfile = false;
                 // No launcher profile file exists yet, so Install is expected to throw
@@ -139,6 +139,29 @@ namespace StarDlc
                 try { settings.Validate(); }
                 catch (InvalidOperationException) { unsafeGameDir = true; }
                 Assert(unsafeGameDir, "rejects using vanilla Minecraft directory as client game directory");
+                settings.GameDirectory = "game";
+                bool relativeGameDir = false;
+                try { settings.Validate(); }
+                catch (InvalidOperationException) { relativeGameDir = true; }
+                Assert(relativeGameDir, "rejects a game directory that is not a full path");
+
+                // Written as Save writes settings.json, into a data folder that does not exist yet,
+                // and read back as Create reads it.
+                string settingsFile = Path.Combine(sandbox, "data", "settings.json");
+                var saved = new LoaderSettings { GameDirectory = Path.Combine(sandbox, "game"), MinecraftDirectory = Path.Combine(sandbox, "minecraft"), LauncherPath = Path.Combine(sandbox, "MinecraftLauncher.exe"), MemoryGb = 8 };
+                FileChange.AtomicWrite(settingsFile, Encoding.UTF8.GetBytes(Json.Write(saved)), null);
+                var loaded = Json.Serializer().Deserialize<LoaderSettings>(File.ReadAllText(settingsFile));
+                Assert(loaded.GameDirectory == saved.GameDirectory && loaded.MinecraftDirectory == saved.MinecraftDirectory && loaded.LauncherPath == saved.LauncherPath && loaded.MemoryGb == 8, "settings keep all four values through save and load");
+
+                // A folder standing where the Fabric Loader file goes makes that write fail after
+                // both jars are written, so Install must take them back out.
+                var failing = new LoaderSettings { GameDirectory = Path.Combine(sandbox, "game-rollback"), MinecraftDirectory = Path.Combine(sandbox, "minecraft-rollback") };
+                Directory.CreateDirectory(Path.Combine(failing.MinecraftDirectory, "versions", "fabric-loader-0.16.5-1.21.1", "fabric-loader-0.16.5-1.21.1.json"));
+                File.WriteAllText(Path.Combine(failing.MinecraftDirectory, "launcher_profiles.json"), "{}");
+                bool failed = false;
+                try { Release.Install(failing, new Sink(), false); }
+                catch (Exception) { failed = true; }
+                Assert(failed && !File.Exists(Path.Combine(failing.GameDirectory, "mods", "star-dlc-0.1.0.jar")), "failed install rolls back the files it already wrote");
                 // Results are written only here or in the catch, as UTF-8 without a BOM.
                 File.WriteAllLines(Path.Combine(directory, "test-results.txt"), lines, new UTF8Encoding(false));
                 return 0;

@@ -59,8 +59,7 @@ namespace StarDlc
             if (stores.Length == 0) result.Add(false, "Профиль лаунчера", "не найден launcher_profiles.json, запустите Minecraft Launcher один раз");
             foreach (string store in stores)
             {
-                object found;
-                Dictionary<string, object> profile = Profiles(ReadStore(store)).TryGetValue(ProfileId, out found) ? found as Dictionary<string, object> : null;
+                Dictionary<string, object> profile = Child(Child(ReadStore(store), "profiles"), ProfileId);
                 bool current = profile != null && Profile(settings).All(p => profile.ContainsKey(p.Key) && Equals(profile[p.Key], p.Value));
                 result.Add(current, "Профиль в " + Path.GetFileName(store), profile == null ? "не создан" : "устарел, нажмите «Переустановить»");
             }
@@ -88,10 +87,9 @@ namespace StarDlc
             foreach (string store in stores)
             {
                 Dictionary<string, object> data = ReadStore(store);
-                Dictionary<string, object> profiles = Profiles(data);
+                Dictionary<string, object> profiles = Child(data, "profiles") ?? new Dictionary<string, object>();
                 data["profiles"] = profiles;
-                object found;
-                Dictionary<string, object> profile = (profiles.TryGetValue(ProfileId, out found) ? found as Dictionary<string, object> : null) ?? new Dictionary<string, object>();
+                Dictionary<string, object> profile = Child(profiles, ProfileId) ?? new Dictionary<string, object>();
                 foreach (var pair in Profile(settings)) profile[pair.Key] = pair.Value;
                 profiles[ProfileId] = profile;
                 plan.Add(("Профиль в " + Path.GetFileName(store), new FileChange(store, Encoding.UTF8.GetBytes(Json.Write(data)), Path.Combine(settings.MinecraftDirectory, Backups))));
@@ -139,10 +137,10 @@ namespace StarDlc
             catch (Exception ex) { throw new InvalidDataException("Файл профилей лаунчера повреждён: " + path + ". " + ex.Message, ex); }
         }
 
-        private static Dictionary<string, object> Profiles(Dictionary<string, object> store)
+        private static Dictionary<string, object> Child(Dictionary<string, object> parent, string key)
         {
-            object profiles;
-            return (store.TryGetValue("profiles", out profiles) ? profiles as Dictionary<string, object> : null) ?? new Dictionary<string, object>();
+            object child;
+            return parent != null && parent.TryGetValue(key, out child) ? child as Dictionary<string, object> : null;
         }
 
         private static Dictionary<string, object> Profile(LoaderSettings settings)

@@ -64,10 +64,10 @@ namespace StarDlc
                 Assert(File.ReadAllText(storeProfile).Contains("star-dlc"), "registers Microsoft Store launcher profile");
                 // Saves the registered store profile so it can be restored after proving Check
                 // requires every store to be registered.
-                string missingStoreProfile = File.ReadAllText(storeProfile);
+                string registeredStoreProfile = File.ReadAllText(storeProfile);
                 File.WriteAllText(storeProfile, @"{""profiles"":{}}");
                 Assert(!Release.Check(settings).Ready, "requires registration in every installed launcher profile store");
-                File.WriteAllText(storeProfile, missingStoreProfile);
+                File.WriteAllText(storeProfile, registeredStoreProfile);
                 Assert(Directory.GetFiles(Path.Combine(settings.MinecraftDirectory, ".star-dlc-backups")).Any(p => File.ReadAllText(p) == original), "backs up original launcher profile");
 
                 string mod = Path.Combine(settings.GameDirectory, "mods", "star-dlc-0.1.0.jar");
